@@ -149,14 +149,14 @@ namespace Jaltalix.Windows
                 {
                     profile = Vault.LoadProfile(); preferences = Vault.LoadPreferences();
                     // Saved preferences are upgraded to the current service presets on load. They
-                    // are saved back only when something changed. NeedsVoiceSlot changes nothing
+                    // are saved back only when something changed. NeedsSpace changes nothing
                     // and only explains why the upgrade could not be applied.
                     var presetUpgrade = ServicePresets.Upgrade(preferences);
-                    if (presetUpgrade is PresetUpgrade.Updated or PresetUpgrade.VoiceAdded)
+                    if (presetUpgrade is PresetUpgrade.Recorded or PresetUpgrade.DiscordVoiceAdded)
                         Vault.Save(preferences);
-                    if (presetUpgrade == PresetUpgrade.VoiceAdded)
+                    if (presetUpgrade == PresetUpgrade.DiscordVoiceAdded)
                         banner.Text = "Набор Discord обновлён: добавлены голосовые серверы. Правило применится при подключении.";
-                    if (presetUpgrade == PresetUpgrade.NeedsVoiceSlot)
+                    if (presetUpgrade == PresetUpgrade.NeedsSpace)
                         banner.Text = "Для голосовых серверов Discord нужно место в списке сайтов. Удалите ненужное правило и нажмите «+ Discord».";
                 }
                 catch { banner.Text = "Не удалось прочитать сохранённые настройки. Вставьте ключ из кабинета заново."; }
@@ -183,7 +183,7 @@ namespace Jaltalix.Windows
             WpfDockPanel.SetDock(brand, WpfDock.Top); sidebar.Children.Add(brand);
 
             var footer = new WpfStackPanel { Margin = new Thickness(24, 20, 20, 20) };
-                footer.Children.Add(Text("Windows · 0.1.6 beta", 12, false, "#94ACB8"));
+                footer.Children.Add(Text("Windows · 0.1.7 beta", 12, false, "#94ACB8"));
                 footer.Children.Add(Link("Личный кабинет ↗", () => Open("https://service.example/")));
             WpfDockPanel.SetDock(footer, WpfDock.Bottom); sidebar.Children.Add(footer);
 

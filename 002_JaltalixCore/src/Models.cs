@@ -6,6 +6,10 @@ public record ExitNode(int Id, string Name, bool Healthy, double LatencyMs);
 /// Exit defaults to "auto" rather than a fixed server.
 /// </summary>
 public record DomainRule(string Domain, string Exit = "auto");
+/// <summary>
+/// One device's access as the portal hands it out when an app key is redeemed; kept in the Vault.
+/// </summary>
+public record Profile(string Name, string DeviceId, string Config, string DesktopToken);
 public record ApplicationRule(string Id, string Name, string[] Processes, string Exit = "auto", string? Executable = null);
 
 public sealed class Preferences
