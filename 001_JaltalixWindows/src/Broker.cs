@@ -20,6 +20,7 @@ internal static class Broker
     /// One fixed tunnel name: the service, its file and the network interface all carry it.
     /// </summary>
     private const string Tunnel = "JaltalixDesktop";
+    private static string TunnelFile => Path.Combine(Path.GetTempPath(), Tunnel + ".conf");
 
     public static async Task<int> Run(string token, int owner)
     {
@@ -74,6 +75,8 @@ internal static class Broker
     private static string Describe(Exception e) => e is InvalidOperationException or FormatException
         ? e.Message
         : "Не удалось настроить подключение. Перезапустите ТИХО и повторите.";
+
+    private static Task<string> Uninstall() => Exec(WireGuard("wireguard.exe"), ["/uninstalltunnelservice", Tunnel]);
 
     private static async Task Check(string component, Func<Task> probe)
     {
@@ -141,7 +144,7 @@ internal static class Broker
                         exclusions.Add(new Cidr(Cidr.Number(address), 32));
             Cidr[] destinations;
             lock (gate) destinations = [.. routed];
-            file = Path.Combine(Path.GetTempPath(), Tunnel + ".conf");
+            file = TunnelFile;
             await File.WriteAllTextAsync(file, config.Build(mode, destinations, exclusions));
             await Exec(WireGuard("wireguard.exe"), ["/installtunnelservice", file]);
             installed = true;
@@ -234,11 +237,11 @@ internal static class Broker
             string tunnel;
             try
             {
-                await Exec(WireGuard("wireguard.exe"), ["/uninstalltunnelservice", Tunnel]);
+                await Uninstall();
                 tunnel = "Туннель ТИХО удалён.";
             }
             catch (InvalidOperationException) { tunnel = "Туннель ТИХО не найден."; }
-            File.Delete(Path.Combine(Path.GetTempPath(), Tunnel + ".conf"));
+            File.Delete(TunnelFile);
             await DomainDns.Recover();
             await Send(new BrokerEvent("recovered", tunnel + " Правила DNS ТИХО сняты, обычное подключение восстановлено."));
         }
@@ -270,7 +273,7 @@ internal static class Broker
                     foreach (var wait in waiting.Values) wait.TrySetCanceled();
                 try
                 {
-                    if (installed) await Exec(WireGuard("wireguard.exe"), ["/uninstalltunnelservice", Tunnel]);
+                    if (installed) await Uninstall();
                 }
                 finally
                 {
