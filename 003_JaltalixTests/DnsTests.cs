@@ -43,8 +43,9 @@ public class DnsTests
             }
         });
         var routed = new ConcurrentQueue<(string, string)>();
+        var asking = new TaskCompletionSource();
         var release = new TaskCompletionSource();
-        await using var dns = new DomainDns([new("site.com", "5")], (ip, exit) => { routed.Enqueue((ip, exit)); return release.Task; }, (IPEndPoint)upstream.Client.LocalEndPoint!);
+        await using var dns = new DomainDns([new("site.com", "5")], (ip, exit) => { routed.Enqueue((ip, exit)); asking.TrySetResult(); return release.Task; }, (IPEndPoint)upstream.Client.LocalEndPoint!);
         var listener = dns.StartListener(new(IPAddress.Loopback, 0));
         using var client = new UdpClient(AddressFamily.InterNetwork);
         client.Connect(listener);
@@ -52,7 +53,8 @@ public class DnsTests
         var query = Query(1, "WWW.Site.com", 1);
         await client.SendAsync(query);
         var early = client.ReceiveAsync();
-        await Task.Delay(300);
+        await asking.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        await Task.Delay(200);
         Assert.False(early.IsCompleted);
         Assert.Equal([("93.184.216.34", "5")], routed);
         release.SetResult();

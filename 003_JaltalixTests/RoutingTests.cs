@@ -31,9 +31,11 @@ public class RoutingTests
     public async Task ABurstOfRequestsMakesOneRun()
     {
         var runs = 0;
-        using var pump = new AsyncBatchPump(_ => { Interlocked.Increment(ref runs); return Task.CompletedTask; }, TimeSpan.FromMilliseconds(40));
+        var ran = new TaskCompletionSource();
+        using var pump = new AsyncBatchPump(_ => { Interlocked.Increment(ref runs); ran.TrySetResult(); return Task.CompletedTask; }, TimeSpan.FromMilliseconds(40));
         for (var i = 0; i < 10; i++) pump.Request();
-        await Task.Delay(400);
+        await ran.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        await Task.Delay(300);
         Assert.Equal(1, runs);
     }
 
@@ -43,18 +45,21 @@ public class RoutingTests
         var runs = 0;
         var running = new TaskCompletionSource();
         var release = new TaskCompletionSource();
+        var again = new TaskCompletionSource();
         var overlap = 0;
         using var pump = new AsyncBatchPump(async _ =>
         {
             Assert.Equal(1, Interlocked.Increment(ref overlap));
             if (Interlocked.Increment(ref runs) == 1) { running.SetResult(); await release.Task; }
+            else again.TrySetResult();
             Interlocked.Decrement(ref overlap);
         }, TimeSpan.FromMilliseconds(40));
         pump.Request();
         await running.Task.WaitAsync(TimeSpan.FromSeconds(5));
         pump.Request(); pump.Request(); pump.Request();
         release.SetResult();
-        await Task.Delay(400);
+        await again.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        await Task.Delay(300);
         Assert.Equal(2, runs);
         Assert.Equal(0, overlap);
     }
