@@ -66,15 +66,18 @@ public static class DnsPacket
             offset = data + length;
             if (offset > answer.Length) throw new FormatException("DNS");
             if (Number(answer, at + 2) != 1) continue;
-            if (type == 1 && length == 4) records.Add((owner, type, new IPAddress(answer.AsSpan(data, 4)).ToString()));
+            if (type == 1 && length == 4)
+            {
+                var address = new IPAddress(answer.AsSpan(data, 4));
+                if (Validation.IsPublicV4(address)) records.Add((owner, type, address.ToString()));
+            }
             else if (type == 5) records.Add((owner, type, Name(answer, data).Name));
         }
         // The names that stand for the query: its own and every CNAME target reached from it.
         var names = new HashSet<string> { Question(query).Name };
         // Each pass adds the targets of the CNAMEs whose owners are known; it ends when none is new.
         for (var grown = true; grown;) grown = records.Where(x => x.Type == 5 && names.Contains(x.Owner)).Select(x => x.Data).ToArray().Count(names.Add) > 0;
-        return records.Where(x => x.Type == 1 && names.Contains(x.Owner) && Validation.IsPublicV4(IPAddress.Parse(x.Data)))
-            .Select(x => x.Data).Distinct().ToArray();
+        return records.Where(x => x.Type == 1 && names.Contains(x.Owner)).Select(x => x.Data).Distinct().ToArray();
     }
 
     private static int Number(byte[] message, int offset) =>
