@@ -605,10 +605,11 @@ namespace Jaltalix.Windows
             {
                 // Recovery starts its own broker, which then becomes the current one that OnBroker
                 // listens to. It is refused while connected or busy so it cannot replace a live
-                // session's broker.
+                // session's broker; an earlier recovery's broker is released first.
                 if (connected || busy) return; busy = true;
                 try
                 {
+                    if (broker != null) { var previous = broker; broker = null; await previous.DisposeAsync(); }
                     var client = new BrokerClient(); broker = client; client.Event += message => Dispatcher.InvokeAsync(() => OnBroker(client, message)); await client.Recover();
                 }
                 catch (Exception e) { Error(e); } finally { busy = false; }
@@ -636,6 +637,9 @@ namespace Jaltalix.Windows
                 // connection is refused with a message that is shown as it is.
                 if (preferences.Mode == "games" && preferences.Games.Count == 0 && preferences.Domains.Count == 0)
                     throw new InvalidOperationException("Сначала добавьте сервис, домен или игру.");
+                // A recovery's broker may still be current; it is released before the first sync,
+                // so its late "stopped" cannot end this connection.
+                if (broker != null) { var previous = broker; broker = null; await previous.DisposeAsync(); }
                 // Destinations and sent routes are reset before the first sync, so the server and
                 // the new broker both start from the current preferences with no addresses left
                 // over from an earlier session.
@@ -650,9 +654,6 @@ namespace Jaltalix.Windows
                 routePump?.Dispose(); routePump = new AsyncBatchPump(QuietSync, TimeSpan.FromMilliseconds(40));
                 client.Event += message => Dispatcher.InvokeAsync(() => OnBroker(client, message));
                 await client.Start(profile, preferences);
-                // This marks the start of the 25 second grace period used by the "stats" handler
-                // below.
-                started = Environment.TickCount64;
             }
             catch (Exception e) { Error(e); await Disconnect(); }
             finally { busy = false; if (page == "home") Show("home"); }
@@ -686,8 +687,9 @@ namespace Jaltalix.Windows
             {
                 case "connected":
                     // busy is reset here as well as in Toggle's finally block, because the broker
-                    // can report "connected" before Start returns.
-                    connected = true; busy = false; connectionText = "Подключено · ждём ответ сервера"; Show(page); break;
+                    // can report "connected" before Start returns. This also marks the start of the
+                    // 25 second grace period used by the "stats" handler below.
+                    connected = true; busy = false; started = Environment.TickCount64; connectionText = "Подключено · ждём ответ сервера"; Show(page); break;
                 case "stats":
                     received = message.Received; sent = message.Sent;
                     // A handshake counts as recent if it happened less than 180 seconds ago, by
