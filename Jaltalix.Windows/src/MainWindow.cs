@@ -9,7 +9,6 @@ using System.Net.NetworkInformation;
 using System.Threading;
 using System.Threading.Tasks;
 using Jaltalix.Core;
-using WpfApplication = System.Windows.Application;
 using WpfButton = System.Windows.Controls.Button;
 using WpfCheckBox = System.Windows.Controls.CheckBox;
 using WpfColor = System.Windows.Media.Color;
@@ -20,44 +19,29 @@ using WpfCursors = System.Windows.Input.Cursors;
 using WpfMessageBox = System.Windows.MessageBox;
 using WpfMessageBoxButton = System.Windows.MessageBoxButton;
 using WpfMessageBoxResult = System.Windows.MessageBoxResult;
-using WpfMessageBoxImage = System.Windows.MessageBoxImage;
 using WpfPasswordBox = System.Windows.Controls.PasswordBox;
-using WpfPoint = System.Windows.Point;
 using WpfRect = System.Windows.Rect;
 using WpfTextBox = System.Windows.Controls.TextBox;
 using WpfWindow = System.Windows.Window;
-using WpfDialogResult = System.Windows.Forms.DialogResult;
-using WpfNotifyIcon = System.Windows.Forms.NotifyIcon;
+using NotifyIcon = System.Windows.Forms.NotifyIcon;
 using WpfBitmapImage = System.Windows.Media.Imaging.BitmapImage;
 using WpfHorizontalAlignment = System.Windows.HorizontalAlignment;
 using WpfVerticalAlignment = System.Windows.VerticalAlignment;
 using WpfBinding = System.Windows.Data.Binding;
-using WpfClickEventHandler = System.Windows.RoutedEventHandler;
 using WpfCornerRadius = System.Windows.CornerRadius;
-using WpfCroppedBitmap = System.Windows.Media.Imaging.CroppedBitmap;
-using WpfDependencyProperty = System.Windows.DependencyProperty;
-using WpfEventHandler = System.Windows.RoutedEventHandler;
-using WpfFrameworkPropertyMetadata = System.Windows.FrameworkPropertyMetadata;
 using WpfGrid = System.Windows.Controls.Grid;
 using WpfImageBrush = System.Windows.Media.ImageBrush;
-using WpfImageSource = System.Windows.Media.ImageSource;
-using WpfApplicationResult = System.Windows.Forms.DialogResult;
 using WpfRenderTargetBitmap = System.Windows.Media.Imaging.RenderTargetBitmap;
-using WpfSelectionChangedEventHandler = System.Windows.Controls.SelectionChangedEventHandler;
-using WpfMouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
-using WpfMouseButtonEventHandler = System.Windows.Input.MouseButtonEventHandler;
 using WpfOpenFileDialog = Microsoft.Win32.OpenFileDialog;
 using WpfPngBitmapEncoder = System.Windows.Media.Imaging.PngBitmapEncoder;
 using WpfSetter = System.Windows.Setter;
-using WpfStreamResourceInfo = System.Windows.Resources.StreamResourceInfo;
 using WpfStyle = System.Windows.Style;
 using WpfTrigger = System.Windows.Trigger;
 using WpfUri = System.Uri;
-using WpfForms = System.Windows.Forms;
-using WpfDrawing = System.Drawing;
-using WpfInput = System.Windows.Input;
+using Forms = System.Windows.Forms;
+using Drawing = System.Drawing;
 using WpfMedia = System.Windows.Media;
-using WpfWidthType = System.Windows;
+using Wpf = System.Windows;
 using Thickness = System.Windows.Thickness;
 using GridLength = System.Windows.GridLength;
 using WpfStackPanel = System.Windows.Controls.StackPanel;
@@ -101,7 +85,7 @@ namespace Jaltalix.Windows
         private List<ExitNode> nodes = [];
         private List<Game> catalog = [];
         private BrokerClient? broker;
-        private WpfNotifyIcon? tray;
+        private NotifyIcon? tray;
         private bool busy;
         private bool connected;
         private bool closing;
@@ -122,7 +106,7 @@ namespace Jaltalix.Windows
             arguments = args;
             preview = args.Contains("--preview");
             Title = "ТИХО"; Width = 1120; Height = 780; MinWidth = 900; MinHeight = 620;
-            WindowStartupLocation = WpfWidthType.WindowStartupLocation.CenterScreen;
+            WindowStartupLocation = Wpf.WindowStartupLocation.CenterScreen;
             Background = Brush(Ink);
             Foreground = Brush(WpfColors.White);
             FontFamily = new WpfMedia.FontFamily("Segoe UI Variable, Segoe UI");
@@ -202,7 +186,7 @@ namespace Jaltalix.Windows
             Closing += OnClosing;
             // Minimizing hides the window only when tray mode is on, and the tray icon is made
             // visible so the window can be reopened.
-            StateChanged += (_, _) => { if (WindowState == WpfWidthType.WindowState.Minimized && preferences.MinimizeToTray && !preview) { Hide(); if (tray != null) tray.Visible = true; } };
+            StateChanged += (_, _) => { if (WindowState == Wpf.WindowState.Minimized && preferences.MinimizeToTray && !preview) { Hide(); if (tray != null) tray.Visible = true; } };
             Loaded += async (_, _) =>
             {
                 if (preview)
@@ -233,7 +217,7 @@ namespace Jaltalix.Windows
             style.Setters.Add(new WpfSetter(WpfControl.ForegroundProperty, Brush(WpfColors.White)));
             style.Setters.Add(new WpfSetter(WpfControl.BackgroundProperty, Brush(Panel)));
             style.Setters.Add(new WpfSetter(WpfControl.BorderThicknessProperty, new Thickness(0)));
-            style.Setters.Add(new WpfSetter(WpfControls.Control.CursorProperty, WpfCursors.Hand));
+            style.Setters.Add(new WpfSetter(WpfControl.CursorProperty, WpfCursors.Hand));
             style.Setters.Add(new WpfSetter(WpfControl.FontSizeProperty, 14d));
             var template = new WpfControlTemplate(typeof(WpfButton));
             var border = new WpfFrameworkElementFactory(typeof(WpfBorder));
@@ -256,13 +240,13 @@ namespace Jaltalix.Windows
             style.Triggers.Add(disabled);
             Resources[typeof(WpfButton)] = style;
 
-            var inputs = new WpfStyle(typeof(WpfControls.TextBox));
+            var inputs = new WpfStyle(typeof(WpfTextBox));
             inputs.Setters.Add(new WpfSetter(WpfControl.BackgroundProperty, Brush(Ink)));
             inputs.Setters.Add(new WpfSetter(WpfControl.ForegroundProperty, Brush(WpfColors.White)));
             inputs.Setters.Add(new WpfSetter(WpfControl.PaddingProperty, new Thickness(12)));
             inputs.Setters.Add(new WpfSetter(WpfControl.BorderBrushProperty, Brush(WpfMedia.Color.FromRgb(49, 76, 91))));
             inputs.Setters.Add(new WpfSetter(WpfControl.FontSizeProperty, 15d));
-            Resources[typeof(WpfControls.TextBox)] = inputs;
+            Resources[typeof(WpfTextBox)] = inputs;
         }
 
         private WpfButton Button(string label, Action click, bool primary = false)
@@ -278,7 +262,7 @@ namespace Jaltalix.Windows
         private WpfButton Link(string label, Action action)
         {
             var link = Button(label, action);
-            link.Background = Brush(WpfMedia.Colors.Transparent); link.Foreground = Brush(Mint); link.Padding = new Thickness(0); link.HorizontalAlignment = WpfHorizontalAlignment.Left;
+            link.Background = Brush(WpfColors.Transparent); link.Foreground = Brush(Mint); link.Padding = new Thickness(0); link.HorizontalAlignment = WpfHorizontalAlignment.Left;
             return link;
         }
         private static WpfBorder Card(WpfUIElement child)
@@ -463,7 +447,7 @@ namespace Jaltalix.Windows
             {
                 var row = new WpfGrid();
                 row.ColumnDefinitions.Add(new WpfColumnDefinition());
-                row.ColumnDefinitions.Add(new WpfColumnDefinition { Width = WpfWidthType.GridLength.Auto });
+                row.ColumnDefinitions.Add(new WpfColumnDefinition { Width = GridLength.Auto });
                 var stack = new WpfStackPanel();
                 stack.Children.Add(Text(rule.Domain, 18, true));
                 stack.Children.Add(ExitPicker(rule.Exit, v =>
@@ -866,12 +850,12 @@ namespace Jaltalix.Windows
         }
         private void SetupTray()
         {
-            tray = new WpfNotifyIcon { Text = "ТИХО", Icon = WpfDrawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!), Visible = true };
+            tray = new NotifyIcon { Text = "ТИХО", Icon = Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!), Visible = true };
             // NotifyIcon events are raised by Windows Forms, so window calls are marshalled
             // through the WPF dispatcher.
-            tray.DoubleClick += (_, _) => Dispatcher.Invoke(() => { Show(); WindowState = WpfWidthType.WindowState.Normal; Activate(); });
-            var menu = new WpfForms.ContextMenuStrip();
-            menu.Items.Add("Открыть ТИХО", null, (_, _) => Dispatcher.Invoke(() => { Show(); WindowState = WpfWidthType.WindowState.Normal; Activate(); }));
+            tray.DoubleClick += (_, _) => Dispatcher.Invoke(() => { Show(); WindowState = Wpf.WindowState.Normal; Activate(); });
+            var menu = new Forms.ContextMenuStrip();
+            menu.Items.Add("Открыть ТИХО", null, (_, _) => Dispatcher.Invoke(() => { Show(); WindowState = Wpf.WindowState.Normal; Activate(); }));
             // exitRequested makes OnClosing skip the hide-to-tray branch so the session is
             // disconnected.
             menu.Items.Add("Отключить и выйти", null, (_, _) => Dispatcher.Invoke(() => { exitRequested = true; Close(); }));
