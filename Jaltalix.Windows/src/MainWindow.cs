@@ -99,7 +99,6 @@ namespace Jaltalix.Windows
         private readonly bool preview;
         private readonly string[] arguments;
         private long started, received, sent;
-        private JsonElement serverState;
 
         public MainWindow(string[] args)
         {
@@ -267,7 +266,7 @@ namespace Jaltalix.Windows
         }
         private static WpfBorder Card(WpfUIElement child)
         {
-            var border = new WpfBorder
+            return new WpfBorder
             {
                 Child = child,
                 Background = Brush(Panel),
@@ -277,7 +276,6 @@ namespace Jaltalix.Windows
                 BorderBrush = Brush(WpfMedia.Color.FromRgb(36, 65, 79)),
                 BorderThickness = new Thickness(1),
             };
-            return border;
         }
         private void TitleBlock(string title, string subtitle)
         {
@@ -719,10 +717,7 @@ namespace Jaltalix.Windows
                 // After the awaited sync, the broker may have been replaced, may not have started
                 // yet, or this run may have been cancelled. Routes go only to the same client that
                 // was captured at entry.
-                var clientStillReady = ReferenceEquals(broker, client) && client.Started
-                    && !cancellation.IsCancellationRequested;
-                var current = clientStillReady;
-                if (current)
+                if (ReferenceEquals(broker, client) && client.Started && !cancellation.IsCancellationRequested)
                 {
                     cancellation.ThrowIfCancellationRequested();
                     // Only addresses not sent before in this session go into the batch. sentRoutes
@@ -769,7 +764,6 @@ namespace Jaltalix.Windows
                         if (route.TryGetProperty("revision", out var returned) && returned.GetString() == revision
                             && route.GetProperty("status").GetString() == "ready")
                         {
-                            serverState = state;
                             DiagnosticLog.Record("cloud_ready", entries.Length, watch.ElapsedMilliseconds);
                             // The returned keys are the snapshot that was sent, not the live
                             // dictionary. Destinations added during the wait are picked up by the
@@ -781,7 +775,6 @@ namespace Jaltalix.Windows
                     }
                     throw new InvalidOperationException("Сервер ещё готовит маршруты. Попробуйте подключиться через несколько секунд.");
                 }
-                serverState = state;
                 return [];
             }
             finally
@@ -795,12 +788,10 @@ namespace Jaltalix.Windows
             try
             {
                 var state = await api.Status(profile);
-                serverState = state;
-                nodes = JsonSerializer.Deserialize<List<ExitNode>>(serverState.GetProperty("nodes"), Json.Options) ?? [];
-                var active = state.GetProperty("active");
+                nodes = JsonSerializer.Deserialize<List<ExitNode>>(state.GetProperty("nodes"), Json.Options) ?? [];
                 // An inactive subscription only shows a notice and does not block the page. The
                 // node list is still taken from the response.
-                if (!active.GetBoolean()) Notice("Подписка закончилась. Продлите её в личном кабинете.", true);
+                if (!state.GetProperty("active").GetBoolean()) Notice("Подписка закончилась. Продлите её в личном кабинете.", true);
                 // The current page is rebuilt so exit pickers show the freshly loaded nodes.
                 Show(page);
             }
@@ -877,8 +868,8 @@ namespace Jaltalix.Windows
         {
             // The argument after "--preview" is the output PNG path. Without it, nothing is
             // rendered and the window stays open.
-            var pageIndex = Array.IndexOf(arguments, "--preview");
-            if (pageIndex < 0 || pageIndex + 1 >= arguments.Length) return;
+            var previewIndex = Array.IndexOf(arguments, "--preview");
+            if (previewIndex < 0 || previewIndex + 1 >= arguments.Length) return;
             UpdateLayout();
             var visual = (WpfFrameworkElement)Content;
             // The bitmap uses the root grid's current size at 96 DPI, so the image size equals the
@@ -887,7 +878,7 @@ namespace Jaltalix.Windows
             bitmap.Render(visual);
             var encoder = new WpfPngBitmapEncoder();
             encoder.Frames.Add(WpfMedia.Imaging.BitmapFrame.Create(bitmap));
-            using var file = File.Create(arguments[pageIndex + 1]); encoder.Save(file);
+            using var file = File.Create(arguments[previewIndex + 1]); encoder.Save(file);
             Close();
         }
     }

@@ -6,13 +6,13 @@ static class Program
 {
   static async Task Probe(string command)
   {
-    BrokerClient c = new();
+    BrokerClient client = new();
     try
     {
       // RunContinuationsAsynchronously keeps the awaiting code from running inline inside the
       // Event handler that completes the task.
       var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-      c.Event += e =>
+      client.Event += e =>
       {
         if (e.Kind == "probed") done.TrySetResult();
         else if (e.Kind == "error") done.TrySetException(new InvalidOperationException(e.Message));
@@ -21,9 +21,9 @@ static class Program
       var stage = "start";
       // The stage is set to "reply" only after the command is sent, so the result file tells a
       // send failure from a missing or failed reply, including the 15-second timeout.
-      try { await c.Probe(command); stage = "reply"; await done.Task.WaitAsync(TimeSpan.FromSeconds(15)); } catch (Exception exception) { exception.Data["probe_stage"] = stage; throw; }
+      try { await client.Probe(command); stage = "reply"; await done.Task.WaitAsync(TimeSpan.FromSeconds(15)); } catch (Exception exception) { exception.Data["probe_stage"] = stage; throw; }
     }
-    finally { if (c != null) await c.DisposeAsync(); }
+    finally { await client.DisposeAsync(); }
   }
 
   [STAThread]
@@ -56,8 +56,7 @@ static class Program
     var app = new System.Windows.Application { ShutdownMode = System.Windows.ShutdownMode.OnMainWindowClose };
     // Marking the exception handled keeps the window open instead of ending the process.
     app.DispatcherUnhandledException += (s, e) => { System.Windows.MessageBox.Show("Не удалось выполнить действие. Перезапустите приложение; настройки сохранены.", "ТИХО"); e.Handled = true; };
-    var window = new MainWindow(args);
-    app.Run(window);
+    app.Run(new MainWindow(args));
     return 0;
   }
 }
