@@ -44,7 +44,6 @@ internal sealed class DomainDns(List<DomainRule> rules, Func<string, string, Tas
             // Refuses to start if a rule with the same display name is still present, instead of
             // adding a duplicate.
             await PowerShell($"$ErrorActionPreference='Stop'; if (Get-DnsClientNrptRule | Where-Object DisplayName -eq '{Tag}') {{ throw 'Stale JALTALIX DNS policy' }}; Add-DnsClientNrptRule -Namespace @({names}) -NameServers '127.0.0.1' -DisplayName '{Tag}' | Out-Null; Clear-DnsClientCache");
-            applied = true;
         }
         catch
         {
@@ -229,9 +228,6 @@ internal sealed class DomainDns(List<DomainRule> rules, Func<string, string, Tas
             udp?.Dispose();
             tcp?.Stop();
         }
-        stop.Cancel();
-        udp?.Dispose();
-        tcp?.Stop();
         try
         {
             // Listener loops treat cancellation and disposal as normal, and any other error is
