@@ -39,8 +39,8 @@ internal sealed class GameTracker : IDisposable
     {
         // Uses a tick count so ApplicationTargets can work with elapsed times between observations
         // of a process.
-        if (targets.Observe(pid, address, Environment.TickCount64) is var result && result.HasValue)
-            found(result.Value.Key, result.Value.Value);
+        if (targets.Observe(pid, address, Environment.TickCount64) is { } result)
+            found(result.Key, result.Value);
     }
 
     private static string? ProcessName(int pid)
