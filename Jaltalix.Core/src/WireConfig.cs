@@ -60,6 +60,6 @@ public sealed record WireConfig(string PrivateKey,string PublicKey,string Addres
   // plus the DNS.
   IReadOnlyList<Cidr> allowed=mode=="vpn"?Cidr.Except(new[]{Cidr.Parse("0.0.0.0/0")},checkedExclusions):destinations.Append(Cidr.Parse(Dns)).Distinct().ToArray();
   var ipv6=mode=="vpn"?", ::/0":"";
-  return $"[Interface]\nPrivateKey = {PrivateKey}\nAddress = {Address}\n{(mode=="vpn"?"DNS = "+Dns+"\n":"")}MTU = {Mtu}\n\n[Peer]\nPublicKey = {PublicKey}\nEndpoint = {Endpoint}\nAllowedIPs = {string.Join(", ",allowed)}{ipv6}\nPersistentKeepalive = 25\n";
+  return $"[Interface]\nPrivateKey = {PrivateKey}\nAddress = {Address}\n{(mode=="vpn"?"DNS = "+Dns+"\n":"")}MTU = {Mtu}\n\n[Peer]\nPublicKey = {PublicKey}\nEndpoint = {Endpoint}\nAllowedIPs = {string.Join(", ",allowed)}{ipv6}\nPersistentKeepalive = {Keepalive}\n";
  }
 }
